@@ -3,29 +3,36 @@ using Xunit;
 
 namespace Bg3.Index.Search.Tests;
 
-public class SearchTests : IDisposable
+public class IndexFixture : IDisposable
 {
-    private readonly string root = Directory.CreateTempSubdirectory("bg3mm-index-search-").FullName;
-    private readonly string data;
-    private readonly string index;
+    public readonly string Root = Directory.CreateTempSubdirectory("bg3mm-index-search-").FullName;
+    public readonly string Data;
+    public readonly string Index;
 
-    public SearchTests()
+    public IndexFixture()
     {
-        data = Path.Combine(root, "data");
-        index = Path.Combine(root, "index");
-        Directory.CreateDirectory(Path.Combine(data, "Public", "RootTemplates"));
-        Directory.CreateDirectory(Path.Combine(data, "Localization"));
-        File.WriteAllText(Path.Combine(data, "Public", "RootTemplates", "Camp.lsx"), "<attribute id=\"DisplayName\" handle=\"h12ab\" />");
-        File.WriteAllText(Path.Combine(data, "Localization", "english.xml"), "<content contentuid=\"h12ab\">Supply Chest</content>");
-        Assert.Equal(0, Run("IndexBuilder", data, index).Exit);
+        Data = Path.Combine(Root, "data");
+        Index = Path.Combine(Root, "index");
+        Directory.CreateDirectory(Path.Combine(Data, "Public", "RootTemplates"));
+        Directory.CreateDirectory(Path.Combine(Data, "Localization"));
+        File.WriteAllText(Path.Combine(Data, "Public", "RootTemplates", "Camp.lsx"), "<attribute id=\"DisplayName\" handle=\"h12ab\" />");
+        File.WriteAllText(Path.Combine(Data, "Localization", "english.xml"), "<content contentuid=\"h12ab\">Supply Chest</content>");
+        Assert.Equal(0, SearchTests.Run("IndexBuilder", Data, Index).Exit);
     }
 
     public void Dispose()
     {
-        Directory.Delete(root, true);
+        Directory.Delete(Root, true);
     }
+}
 
-    static (int Exit, string Out, string Error) Run(string program, params string[] args)
+public class SearchTests(IndexFixture fixture) : IClassFixture<IndexFixture>
+{
+    private readonly string root = fixture.Root;
+    private readonly string data = fixture.Data;
+    private readonly string index = fixture.Index;
+
+    internal static (int Exit, string Out, string Error) Run(string program, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
